@@ -146,7 +146,7 @@ namespace NOpus
                     // Offset is in elements, so it is scaled by 4 bytes per float. An offset of 10
                     // moves the pointer 40 bytes.
                     IntPtr output_ptr = new IntPtr(((IntPtr)pcm_ptr).ToInt64() + 4 * offset); // handle offset into output buffer
-                    ret = OpusDecoderMarshal.opus_decode_float(this.st, this.samples_ptr, this.dataLength, output_ptr, frame_size * this.num_channels, decode_fec);
+                    ret = OpusDecoderMarshal.opus_decode_float(this.st, this.samples_ptr, this.dataLength, output_ptr, frame_size, decode_fec);
                     if (ret < 0)
                         OpusCommonMarshal.ThrowOnErrorCode(ret);
                     // The clipper state is zeroed before each packet, so no clipping history
@@ -158,7 +158,7 @@ namespace NOpus
                             Marshal.WriteInt32(this.state_memory_ptr, i * 4, 0);
                         OpusDecoderMarshal.opus_pcm_soft_clip(
                             output_ptr,
-                            frame_size * this.num_channels,
+                            frame_size,
                             this.num_channels,
                             this.state_memory_ptr
                         );
@@ -193,7 +193,7 @@ namespace NOpus
                 fixed (short* pcm_ptr = pcm)
                 {
                     IntPtr output_ptr = new IntPtr(((IntPtr)pcm_ptr).ToInt64() + 2 * offset);
-                    ret = OpusDecoderMarshal.opus_decode(this.st, this.samples_ptr, this.dataLength, output_ptr, frame_size * this.num_channels, decode_fec);
+                    ret = OpusDecoderMarshal.opus_decode(this.st, this.samples_ptr, this.dataLength, output_ptr, frame_size, decode_fec);
                     OpusCommonMarshal.ThrowOnErrorCode(ret);
                 }
             }

@@ -21,11 +21,7 @@ namespace NOpus
         public const int _kFileError = -10;
         public const int _kStreamParameterNotSetError = -11;
         public const int _kNotEnabledError = -12;
-        /// <summary>
-        /// This warning shares -1 with the unspecified error, so a caller cannot tell the two apart
-        /// by value alone.
-        /// </summary>
-        public const int _kBadStreamParameterWarning = -1;
+        public const int _kBadStreamParameterWarning = 50;
         public static readonly int kNoError = 0;
         public static readonly int kUnspecifiedError = -1;
         public static readonly int kCreationFailedError = -2;
@@ -39,6 +35,6 @@ namespace NOpus
         public static readonly int kFileError = -10;
         public static readonly int kStreamParameterNotSetError = -11;
         public static readonly int kNotEnabledError = -12;
-        public static readonly int kBadStreamParameterWarning = -1;
+        public static readonly int kBadStreamParameterWarning = 50;
     }
 }

@@ -6,7 +6,7 @@ namespace NOpus
     /// Owns one native echo canceller instance. Only one of the two handle fields is used, chosen
     /// by IntPtr.Size, so every native call branches on pointer width and uses the matching field.
     /// </summary>
-    internal class WebRtcAec
+    public class WebRtcAec
     {
         /// <summary>
         /// WebRTCAEC internal handle.
@@ -92,13 +92,13 @@ namespace NOpus
         }
 
         /// <summary>
-        /// Cleared at the end of every successful ProcessCaptureAudio, so StreamDriftSamples must
-        /// be assigned again before each capture frame or that call throws.
+        /// Cleared at the end of every successful ProcessCaptureAudio, so with drift compensation on
+        /// StreamDriftSamples must be assigned again before each capture frame or that call throws.
         /// </summary>
         private bool was_stream_drift_set_ = false;
         private int stream_drift_samples_;
         /// <summary>
-        /// This must be set before each call to ProcessCaptureAudio().
+        /// With drift compensation on, this must be set before each call to ProcessCaptureAudio().
         /// </summary>
         public int StreamDriftSamples
         {
@@ -335,12 +335,6 @@ namespace NOpus
             if (outFrameLBand.Length != outFrameHBand.Length) throw new ArgumentException("output bands are not both the same length!");
             if (audioFrameLBand.Length != outFrameLBand.Length) throw new ArgumentException("input and output bands are not matching lengths!");
             if (offset + num_samples > audioFrameLBand.Length) throw new ArgumentOutOfRangeException("buffer overflow");
-            // This check already covers the drift-compensation case below, so a drift value is
-            // required for every frame whether or not drift compensation is on.
-            if (!was_stream_drift_set_)
-            {
-                throw new InvalidOperationException("WebRtcAec: StreamParameterNotSetError: (!was_stream_drift_set_)");
-            }
             if (drift_compensation_enabled_ && !was_stream_drift_set_)
             {
                 throw new InvalidOperationException("WebRtcAec: StreamParameterNotSetError: (drift_compensation_enabled_ && !was_stream_drift_set_)");
@@ -482,7 +476,7 @@ namespace NOpus
         /// Requires DelayLoggingEnabled. Native code writes the median and standard deviation
         /// straight into the caller's ref variables.
         /// </summary>
-        void GetDelayMetrics(ref int median, ref int std)
+        public void GetDelayMetrics(ref int median, ref int std)
         {
             if (!delay_logging_enabled_) throw new InvalidOperationException("Delay logging not enabled");
 

@@ -27,6 +27,8 @@ namespace NOpus.Tests
             var input = Signals.ToShort(Signals.Speech(Rate, 2, 12000));
             var encoder = new OpusEncoder(Rate, 1, OpusEncoder.Application.VOIP);
             encoder.SetBitrate(32000);
+            encoder.SetComplexity(5);
+            encoder.SetSignal(OpusEncoder.Signal.VOICE);
             var decoder = new OpusDecoder(Rate, 1);
             var decoded = new List<short>();
             foreach (var packet in Encode(encoder, input))
@@ -111,6 +113,7 @@ namespace NOpus.Tests
         {
             var encoder = new OpusEncoder(Rate, 1, OpusEncoder.Application.VOIP);
             Assert.Throws<ArgumentException>(() => encoder.SetBitrate(-5));
+            Assert.Throws<ArgumentException>(() => encoder.SetComplexity(11));
 
             var decoder = new OpusDecoder(Rate, 1);
             Assert.Throws<InvalidOperationException>(() => decoder.GetPacketNumSamples());

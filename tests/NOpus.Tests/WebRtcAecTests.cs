@@ -14,11 +14,13 @@ namespace NOpus.Tests
             return low;
         }
 
-        [Fact]
-        public void CancelsADelayedEcho()
+        /// <summary>
+        /// Runs a speech-like far end and its echo (half its level, delay samples later) through
+        /// aec, over low background noise on both ends, as a real line has. Returns the echo cut
+        /// over the last two seconds in dB and the frames flagged as echo.
+        /// </summary>
+        static (double cut, int echoFrames) CancelEcho(WebRtcAec aec, int delay)
         {
-            const int delay = 640; // 40 ms
-            // Low background noise on both ends, as a real line has.
             var far = Signals.Speech(Rate, 6, 2000);
             var noise = Signals.Noise(far.Length, 10, 7);
             var near = Signals.Noise(far.Length, 10, 8);
@@ -28,10 +30,6 @@ namespace NOpus.Tests
                 if (i >= delay)
                     near[i] += 0.5f * far[i - delay];
             }
-
-            var aec = new WebRtcAec(Rate);
-            aec.MetricsEnabled = true;
-            aec.DelayLoggingEnabled = true;
             var output = new float[far.Length];
             int echoFrames = 0;
             for (int start = 0; start < far.Length; start += Frame)
@@ -41,9 +39,19 @@ namespace NOpus.Tests
                 if (aec.StreamHasEcho)
                     echoFrames++;
             }
-
             double cut = Signals.Db(Signals.Rms(Signals.Slice(near, 4 * Rate, 2 * Rate)) /
                                     Signals.Rms(Signals.Slice(output, 4 * Rate, 2 * Rate)));
+            return (cut, echoFrames);
+        }
+
+        [Fact]
+        public void CancelsADelayedEcho()
+        {
+            var aec = new WebRtcAec(Rate);
+            aec.MetricsEnabled = true;
+            aec.DelayLoggingEnabled = true;
+            var (cut, echoFrames) = CancelEcho(aec, 640); // 40 ms
+
             Assert.True(cut > 10, $"echo cut by {cut} dB");
             Assert.True(echoFrames > 0);
             // The echo is the far end at half its level: 6 dB of echo return loss.
@@ -51,6 +59,15 @@ namespace NOpus.Tests
             int median = -1, std = -1;
             aec.GetDelayMetrics(ref median, ref std);
             Assert.InRange(median, 30, 50);
+        }
+
+        [Fact]
+        public void DelayCorrectionCoversALongerEchoPath()
+        {
+            var aec = new WebRtcAec(Rate);
+            aec.DelayCorrectionEnabled = true;
+            var (cut, _) = CancelEcho(aec, 1600); // 100 ms, beyond the normal filter
+            Assert.True(cut > 10, $"echo cut by {cut} dB");
         }
 
         [Fact]

@@ -125,6 +125,10 @@ namespace NOpus.Tests
             var quiet = Signals.ToShort(Signals.Speech(Rate, 6, 4000));
             var agc = new WebRtcAgc(Rate);
             var newAgc = new WebRtcNewAgc(agc, Rate);
+            // A mic level ceiling below full scale lets the compression pass its usual 12 dB. The
+            // level is set first: one above the ceiling would raise the ceiling again.
+            newAgc.SetLevel(100);
+            newAgc.SetMaxLevel(170);
             var output = ByFrame(quiet, frame =>
             {
                 newAgc.AnalyzePreProcessAudio(frame);
@@ -133,6 +137,7 @@ namespace NOpus.Tests
                 return AgcFrame(agc, frame);
             });
             Assert.True(GainDb(output, quiet, 5) > GainDb(output, quiet, 0) + 3, $"gain {GainDb(output, quiet, 5)} dB");
+            Assert.True(GainDb(output, quiet, 5) > 13, $"gain {GainDb(output, quiet, 5)} dB");
 
             newAgc.SetCaptureMuted(true);
             Assert.True(newAgc.CaptureMuted());

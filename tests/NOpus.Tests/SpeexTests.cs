@@ -34,9 +34,9 @@ namespace NOpus.Tests
                 }
                 else
                 {
-#pragma warning disable 618
+#pragma warning disable 612
                     canceller.EchoCancellation(rec, play, ref cleaned);
-#pragma warning restore 618
+#pragma warning restore 612
                 }
                 Array.Copy(cleaned, 0, output, start, Frame);
             }

@@ -23,8 +23,6 @@ static void* Lookup(const char* name) {
       fprintf(stderr, "libVAD: %s\n", dlerror());
       abort();
     }
-    // Sets the library's signal-processing function pointers, which some of its calls use.
-    ((void (*)())dlsym(handle, "WebRtcSpl_Init"))();
     return handle;
   }();
   return dlsym(lib, name);

@@ -9,10 +9,10 @@ namespace NOpus.Tests
     /// </summary>
     static class Signals
     {
-        public static float[] Tone(int rate, double freq, double amplitude, int count, double phase = 0)
+        public static float[] Tone(int rate, double freq, double amplitude, int count)
         {
             return Enumerable.Range(0, count)
-                .Select(i => (float)(amplitude * Math.Sin(2 * Math.PI * freq * i / rate + phase))).ToArray();
+                .Select(i => (float)(amplitude * Math.Sin(2 * Math.PI * freq * i / rate))).ToArray();
         }
 
         public static float[] Noise(int count, double amplitude, int seed)

@@ -4,8 +4,7 @@ using System;
 namespace NOpus
 {
     /// <summary>
-    /// Wraps a SpeexDSP echo canceller state. The native state is never destroyed, because the
-    /// finalizer is empty.
+    /// Wraps a SpeexDSP echo canceller state.
     /// </summary>
     public class SpeexEchoCanceller
     {
@@ -77,6 +76,7 @@ namespace NOpus
 
         ~SpeexEchoCanceller()
         {
+            SpeexEchoCancellerMarshal.speex_echo_state_destroy(st);
         }
     }
 

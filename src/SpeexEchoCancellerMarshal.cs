@@ -43,6 +43,9 @@ namespace NOpus
         [DllImport("libspeexdsp", EntryPoint = "speex_echo_state_reset", CallingConvention = CallingConvention.Cdecl)]
         public static extern void speex_echo_state_reset(IntPtr st);
 
+        [DllImport("libspeexdsp", EntryPoint = "speex_echo_state_destroy", CallingConvention = CallingConvention.Cdecl)]
+        public static extern void speex_echo_state_destroy(IntPtr st);
+
         /// <summary>
         /// ptr points at the request's argument. For the sampling-rate requests this is a 32-bit
         /// integer.

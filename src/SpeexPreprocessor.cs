@@ -4,8 +4,7 @@ using System;
 namespace NOpus
 {
     /// <summary>
-    /// Wraps a SpeexDSP preprocessor state for noise estimation and speech detection. The native
-    /// state is never destroyed, because the finalizer is empty.
+    /// Wraps a SpeexDSP preprocessor state for noise estimation and speech detection.
     /// </summary>
     public class SpeexPreprocessor
     {
@@ -65,6 +64,7 @@ namespace NOpus
 
         ~SpeexPreprocessor()
         {
+            SpeexPreprocessorMarshal.speex_preprocess_state_destroy(st);
         }
     }
 

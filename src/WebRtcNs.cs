@@ -51,7 +51,7 @@ namespace NOpus
                     result = WebRtcNsMarshal.WebRtcNs_set_policy((IntPtr)handlePtr, (int)level);
                     if (result != 0)
                     {
-                        throw new InvalidOperationException("WebRtcVad: WebRtcNs_set_policy error! result=" + result);
+                        throw new InvalidOperationException("WebRtcNs: WebRtcNs_set_policy error! result=" + result);
                     }
                 }
             }
@@ -72,7 +72,7 @@ namespace NOpus
                     result = WebRtcNsMarshal.WebRtcNs_set_policy((IntPtr)handlePtr64, (int)level);
                     if (result != 0)
                     {
-                        throw new InvalidOperationException("WebRtcVad: WebRtcNs_set_policy error! result=" + result);
+                        throw new InvalidOperationException("WebRtcNs: WebRtcNs_set_policy error! result=" + result);
                     }
                 }
             }

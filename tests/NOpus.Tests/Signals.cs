@@ -65,9 +65,7 @@ namespace NOpus.Tests
             return x.Select(v => (short)Math.Clamp(Math.Round(v), short.MinValue, short.MaxValue)).ToArray();
         }
 
-        public static float[] Slice(float[] x, int start, int count) => x.Skip(start).Take(count).ToArray();
-
-        public static short[] Slice(short[] x, int start, int count) => x.Skip(start).Take(count).ToArray();
+        public static T[] Slice<T>(T[] x, int start, int count) => x.Skip(start).Take(count).ToArray();
 
         public static double Rms(float[] x) => Math.Sqrt(x.Average(v => (double)v * v));
 

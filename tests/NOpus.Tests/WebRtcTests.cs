@@ -12,7 +12,7 @@ namespace NOpus.Tests
         static TOut[] ByFrame<TIn, TOut>(TIn[] x, Func<TIn[], TOut[]> process, int frame = Frame)
         {
             return Enumerable.Range(0, x.Length / frame)
-                .SelectMany(f => process(x.Skip(f * frame).Take(frame).ToArray())).ToArray();
+                .SelectMany(f => process(Signals.Slice(x, f * frame, frame))).ToArray();
         }
 
         static double GainDb(short[] output, short[] input, int second)

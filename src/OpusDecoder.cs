@@ -79,6 +79,7 @@ namespace NOpus
             // Bandwidth, channel count and samples per frame are read from the packet header
             // alone, so no length is passed.
             Int32 ret = OpusDecoderMarshal.opus_packet_get_bandwidth(this.samples_ptr);
+            GC.KeepAlive(this);
             OpusCommonMarshal.ThrowOnErrorCode(ret);
             return ret;
         }
@@ -87,6 +88,7 @@ namespace NOpus
             if (this.samples_ptr == IntPtr.Zero)
                 throw new InvalidOperationException("no packet");
             Int32 ret = OpusDecoderMarshal.opus_packet_get_samples_per_frame(this.samples_ptr, this.Fs);
+            GC.KeepAlive(this);
             OpusCommonMarshal.ThrowOnErrorCode(ret);
             return ret;
         }
@@ -95,6 +97,7 @@ namespace NOpus
             if (this.samples_ptr == IntPtr.Zero)
                 throw new InvalidOperationException("no packet");
             Int32 ret = OpusDecoderMarshal.opus_packet_get_nb_channels(this.samples_ptr);
+            GC.KeepAlive(this);
             OpusCommonMarshal.ThrowOnErrorCode(ret);
             return ret;
         }
@@ -105,6 +108,7 @@ namespace NOpus
             // Frame and sample counts need the full packet length, which is the value stored in
             // dataLength.
             Int32 ret = OpusDecoderMarshal.opus_packet_get_nb_frames(this.samples_ptr, this.dataLength);
+            GC.KeepAlive(this);
             OpusCommonMarshal.ThrowOnErrorCode(ret);
             return ret;
         }
@@ -113,6 +117,7 @@ namespace NOpus
             if (this.samples_ptr == IntPtr.Zero)
                 throw new InvalidOperationException("no packet");
             Int32 ret = OpusDecoderMarshal.opus_packet_get_nb_samples(this.samples_ptr, this.dataLength, this.Fs);
+            GC.KeepAlive(this);
             OpusCommonMarshal.ThrowOnErrorCode(ret);
             return ret;
         }
@@ -166,6 +171,7 @@ namespace NOpus
                     }
                 }
             }
+            GC.KeepAlive(this);
             return ret;
         }
 
@@ -197,6 +203,7 @@ namespace NOpus
                     OpusCommonMarshal.ThrowOnErrorCode(ret);
                 }
             }
+            GC.KeepAlive(this);
             return ret;
         }
 

@@ -74,6 +74,7 @@ namespace NOpus
                     ret = OpusEncoderMarshal.opus_encode_float(this.st, (IntPtr)pcm_ptr, frame_size, (IntPtr)output_data_ptr, max_data_bytes);
                 }
             }
+            GC.KeepAlive(this);
             if (ret < 0)
                 OpusCommonMarshal.ThrowOnErrorCode(ret);
             return ret;
@@ -95,6 +96,7 @@ namespace NOpus
                     ret = OpusEncoderMarshal.opus_encode(this.st, (IntPtr)pcm_ptr, frame_size, (IntPtr)output_data_ptr, max_data_bytes);
                 }
             }
+            GC.KeepAlive(this);
             OpusCommonMarshal.ThrowOnErrorCode(ret);
             return ret;
 
@@ -107,18 +109,21 @@ namespace NOpus
         public void SetBitrate(Int32 bitrate)
         {
             Int32 ret = OpusEncoderMarshal.opus_set_bitrate(this.st, bitrate);
+            GC.KeepAlive(this);
             OpusCommonMarshal.ThrowOnErrorCode(ret);
         }
 
         public void SetComplexity(Int32 complexity)
         {
             Int32 ret = OpusEncoderMarshal.opus_set_complexity(this.st, complexity);
+            GC.KeepAlive(this);
             OpusCommonMarshal.ThrowOnErrorCode(ret);
         }
 
         public void SetSignal(Signal signal)
         {
             Int32 ret = OpusEncoderMarshal.opus_set_signal(this.st, (Int32)signal);
+            GC.KeepAlive(this);
             OpusCommonMarshal.ThrowOnErrorCode(ret);
         }
 

@@ -31,6 +31,7 @@ namespace NOpus
                     SpeexEchoCancellerMarshal.speex_echo_ctl(st, SpeexEchoCancellerMarshal.SPEEX_ECHO_SET_SAMPLING_RATE, (IntPtr)data_ptr);
                 }
             }
+            GC.KeepAlive(this);
         }
 
         [Obsolete]
@@ -46,6 +47,7 @@ namespace NOpus
                     }
                 }
             }
+            GC.KeepAlive(this);
 
         }
 
@@ -62,6 +64,7 @@ namespace NOpus
                     SpeexEchoCancellerMarshal.speex_echo_capture(st, (IntPtr)rec_ptr, (IntPtr)output_ptr);
                 }
             }
+            GC.KeepAlive(this);
         }
 
         unsafe public void EchoPlayback(short[] play)
@@ -70,6 +73,7 @@ namespace NOpus
             {
                 SpeexEchoCancellerMarshal.speex_echo_playback(st, (IntPtr)play_ptr);
             }
+            GC.KeepAlive(this);
 
         }
 

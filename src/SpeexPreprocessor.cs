@@ -26,6 +26,7 @@ namespace NOpus
             {
                 SpeexPreprocessorMarshal.speex_preprocess_estimate_update(this.st, (IntPtr)play_ptr);
             }
+            GC.KeepAlive(this);
 
 
         }
@@ -42,6 +43,7 @@ namespace NOpus
             {
                 ret = SpeexPreprocessorMarshal.speex_preprocess_run(this.st, (IntPtr)x_ptr);
             }
+            GC.KeepAlive(this);
 
             return (ret != 0);
         }
@@ -57,6 +59,7 @@ namespace NOpus
                 // integer.
                 ret = SpeexPreprocessorMarshal.speex_preprocess_ctl(this.st, 4, (IntPtr)data_ptr);
             }
+            GC.KeepAlive(this);
             if (ret != 0)
                 throw new InvalidOperationException("SpeexPreprocessor: SetVAD: speex_preprocess_ctl internal failure!");
         }

@@ -241,17 +241,15 @@ namespace NOpus
         ~WebRtcAec()
         {
             // Runs on the finalizer thread. If the handle is still zero it is passed to Free as
-            // is.
-            int status = -1;
+            // is. The result is not checked, because an exception here would end the process.
             if (IntPtr.Size == 4)
             {
-                status = WebRtcAecMarshal.WebRtcAec_Free((IntPtr)(handlePtr));
+                WebRtcAecMarshal.WebRtcAec_Free((IntPtr)(handlePtr));
             }
             else if (IntPtr.Size == 8)
             {
-                status = WebRtcAecMarshal.WebRtcAec_Free((IntPtr)(handlePtr64));
+                WebRtcAecMarshal.WebRtcAec_Free((IntPtr)(handlePtr64));
             }
-            if (status < 0) throw new InvalidOperationException("Error occurred in WebRtcAec_Free(), result=" + status);
         }
 
 
@@ -286,6 +284,7 @@ namespace NOpus
 
                 status = WebRtcAecMarshal.WebRtcAec_set_config((IntPtr)handlePtr64, config);
             }
+            GC.KeepAlive(this);
             if (status != 0) throw new InvalidOperationException("Error occurred in WebRtcAec_set_config(), result=" + status);
         }
 
@@ -319,6 +318,7 @@ namespace NOpus
                     }
                 }
             }
+            GC.KeepAlive(this);
             if (status != 0) throw new InvalidOperationException("Error from WebRtcAec_BufferFarend: " + status);
         }
 
@@ -496,6 +496,7 @@ namespace NOpus
                     if (status != ApmErrorMarshal.kNoError) throw new InvalidOperationException("Error from WebRtcAec_GetDelayMetrics: " + status);
                 }
             }
+            GC.KeepAlive(this);
         }
     }
 }

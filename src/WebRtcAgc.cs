@@ -193,6 +193,7 @@ namespace NOpus
          {
             ret_val = WebRtcAgcMarshal.WebRtcAgc_set_config((IntPtr)handlePtr64, config);
          }
+         GC.KeepAlive(this);
          // Warnings in the 12000 to 12999 range are non-zero too, so they also throw here.
          if (ret_val != 0)
          {
@@ -294,25 +295,18 @@ namespace NOpus
       }
 
    /// <summary>
-   /// If Free returns a negative value, this finalizer throws. It also runs when no handle was ever
-   /// created, with a zero handle.
+   /// The result of Free is not checked, because an exception on the finalizer thread would end
+   /// the process. It also runs when no handle was ever created, with a zero handle.
    /// </summary>
    ~WebRtcAgc()
       {
-         int ret_val = -1;
-
          if (IntPtr.Size == 4)
          {
-            ret_val = WebRtcAgcMarshal.WebRtcAgc_Free((IntPtr)handlePtr);
+            WebRtcAgcMarshal.WebRtcAgc_Free((IntPtr)handlePtr);
          }
          else if (IntPtr.Size == 8)
          {
-            ret_val = WebRtcAgcMarshal.WebRtcAgc_Free((IntPtr)handlePtr64);
-         }
-
-         if(ret_val < 0)
-         {
-                throw new InvalidOperationException("Error occurred in WebRtcAgc_Free(), result=" + ret_val);
+            WebRtcAgcMarshal.WebRtcAgc_Free((IntPtr)handlePtr64);
          }
       }
 
@@ -362,6 +356,7 @@ namespace NOpus
                   ret_val = WebRtcAgcMarshal.WebRtcAgc_AddFarend((IntPtr)handlePtr64, far_L_ptr_ofs, (short)num_samples);
                }
             }
+            GC.KeepAlive(this);
 
 						#pragma warning restore 618
          }
@@ -503,6 +498,7 @@ namespace NOpus
 
 						#pragma warning restore 618
          }
+         GC.KeepAlive(this);
 
       }
       

@@ -59,6 +59,7 @@ namespace NOpus
                ret = WebRtcHpfMarshal.WebRtcHpf_Filter(handle, ptr_ofs, num_samples);
             }
          }
+         GC.KeepAlive(this);
 			#pragma warning restore 618
          if (ret != 0)
          {

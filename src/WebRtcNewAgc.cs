@@ -124,6 +124,7 @@ namespace NOpus
                }
             }
          }
+         GC.KeepAlive(this);
       }
 
       /// <summary>
@@ -186,6 +187,7 @@ namespace NOpus
          {
             WebRtcNewAgcMarshal.AgcManager_SetLevel((IntPtr)handlePtr64, new_level);
          }
+         GC.KeepAlive(this);
       }
 
       /// <summary>
@@ -202,6 +204,7 @@ namespace NOpus
          {
             WebRtcNewAgcMarshal.AgcManager_SetMaxLevel((IntPtr)handlePtr64, level);
          }
+         GC.KeepAlive(this);
       }
 
       /// <summary>
@@ -218,6 +221,7 @@ namespace NOpus
          {
             WebRtcNewAgcMarshal.AgcManager_SetCaptureMuted((IntPtr)handlePtr64, muted);
          }
+         GC.KeepAlive(this);
       }
 
       /// <summary>

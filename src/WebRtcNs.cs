@@ -108,6 +108,7 @@ namespace NOpus
                     WebRtcNsMarshal.WebRtcNs_Analyze((IntPtr)handlePtr64, start0);
                 }
             }
+            GC.KeepAlive(this);
         }
         /// <summary>
         /// <para>ProcessBands(): Must follow after routine AnalyzeLBand()</para>
@@ -190,6 +191,7 @@ namespace NOpus
                     }
                 }
             }
+            GC.KeepAlive(this);
         }
         /// <summary>
         /// GetPriorSpeechProbability(): Outputs tunable value after execution of LBand Analyze()...
@@ -207,6 +209,7 @@ namespace NOpus
             {
                 result = WebRtcNsMarshal.WebRtcNs_prior_speech_probability((IntPtr)handlePtr64);
             }
+            GC.KeepAlive(this);
             if (result < 0)
             {
                 throw new InvalidOperationException("WebRtcNs: Error occurred in WebRtcNs_prior_speech_probability(), result=" + result);
@@ -214,23 +217,18 @@ namespace NOpus
             return result;
         }
         /// <summary>
-        /// Frees the native instance when the object is collected. An exception thrown here comes
-        /// from the finalizer thread.
+        /// Frees the native instance when the object is collected. The result is not checked,
+        /// because an exception on the finalizer thread would end the process.
         /// </summary>
         ~WebRtcNs()
         {
-            int result = -1;
             if (IntPtr.Size == 4)
             {
-                result = WebRtcNsMarshal.WebRtcNs_Free((IntPtr)handlePtr);
+                WebRtcNsMarshal.WebRtcNs_Free((IntPtr)handlePtr);
             }
             else if (IntPtr.Size == 8)
             {
-                result = WebRtcNsMarshal.WebRtcNs_Free((IntPtr)handlePtr64);
-            }
-            if (result < 0)
-            {
-                throw new InvalidOperationException("WebRtcNs: Error occurred in WebRtcNs_Free(), result=" + result);
+                WebRtcNsMarshal.WebRtcNs_Free((IntPtr)handlePtr64);
             }
         }
     }

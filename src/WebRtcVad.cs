@@ -97,6 +97,8 @@ namespace NOpus
                     result = WebRtcVadMarshal.WebRtcVad_Process((IntPtr)handlePtr64, sampleRate, start, numSamples);
                 }
             }
+            // Keeps this object, and so its native instance, alive until the native call returns.
+            GC.KeepAlive(this);
             // The native call returns 1 for voice and 0 for no voice; any other value is treated
             // as an error.
             if(result == 0)

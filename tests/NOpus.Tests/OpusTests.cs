@@ -91,6 +91,11 @@ namespace NOpus.Tests
             var steady = decoded.Skip(decoded.Count / 2).ToArray();
             Assert.InRange(steady.Max(Math.Abs), 0.8f, 1f);
             Assert.All(decoded, v => Assert.InRange(v, -1f, 1f));
+
+            // Clipping covers the decoded frame only, so the rest of a larger buffer is untouched.
+            var buffer = Enumerable.Repeat(2f, 4 * frame).ToArray();
+            Assert.Equal(frame, decoder.DecodePacket(ref buffer, frame));
+            Assert.All(buffer.Skip(2 * frame), v => Assert.Equal(2f, v));
         }
 
         [Fact]

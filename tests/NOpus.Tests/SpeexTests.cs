@@ -66,5 +66,29 @@ namespace NOpus.Tests
             Assert.True(during.Count(v => v) >= 40, $"{during.Count(v => v)} of 50 speech frames flagged");
             Assert.DoesNotContain(true, after.Skip(25));
         }
+
+        [Fact]
+        public void CollectedStatesFreeTheirNativeMemory()
+        {
+            // Each pair holds about a quarter of a megabyte of native state, so the 750 pairs
+            // after the baseline would grow the process by some 200 MB if they were left behind.
+            long start = 0;
+            for (int i = 1; i <= 800; i++)
+            {
+                new SpeexEchoCanceller(Frame, 16000).SetSampleRate(Rate);
+                new SpeexPreprocessor(2048, Rate).SetVAD(true);
+                if (i == 50) start = CollectedResidentBytes();
+                else if (i % 50 == 0) CollectedResidentBytes();
+            }
+            long growth = CollectedResidentBytes() - start;
+            Assert.True(growth < 100 << 20, $"grew by {growth >> 20} MB");
+        }
+
+        static long CollectedResidentBytes()
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            return System.Diagnostics.Process.GetCurrentProcess().WorkingSet64;
+        }
     }
 }

@@ -287,7 +287,6 @@ namespace NOpus
                }
             }
          }
-			#pragma warning restore 618
          // The config has to be reapplied after every init, because a fresh instance starts from
          // native defaults and not from this object's settings.
          Configure();
@@ -357,8 +356,6 @@ namespace NOpus
                }
             }
             GC.KeepAlive(this);
-
-						#pragma warning restore 618
          }
          if (ret_val != 0)
          {
@@ -456,8 +453,6 @@ namespace NOpus
                               throw new InvalidOperationException("Error from WebRtcAgc_VirtualMic: " + ret_val);
                            }
                         }
-
-								#pragma warning restore 618
                      }
                   }
                   else if (IntPtr.Size == 8)
@@ -495,8 +490,6 @@ namespace NOpus
                   }
                }
             }
-
-						#pragma warning restore 618
          }
          GC.KeepAlive(this);
 

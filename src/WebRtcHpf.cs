@@ -60,7 +60,6 @@ namespace NOpus
             }
          }
          GC.KeepAlive(this);
-			#pragma warning restore 618
          if (ret != 0)
          {
             throw new System.InvalidOperationException("Unable to ProcessCaptureAudio");

@@ -66,7 +66,6 @@ namespace NOpus
                }
             }
          }
-			#pragma warning restore 618
       }
       public WebRtcNewAgc(WebRtcAgc oldAGC, int sampleRate)
       {
@@ -165,7 +164,6 @@ namespace NOpus
             }
 
          }
-			#pragma warning restore 618
 
          // Throws if the native value is outside 0 to 90. The oldAGC setter rejects it, and the
          // old value is kept.

@@ -14,7 +14,7 @@ namespace NOpus
         private Int32 Fs;
         private Int32 num_channels;
         private IntPtr st = IntPtr.Zero;
-        private IntPtr samples_ptr = IntPtr.Zero;
+        private IntPtr packet_ptr = IntPtr.Zero;
         /// <summary>
         /// Holds one 32-bit float per channel for the soft clipper, so it is sized as channels
         /// times 4 bytes.
@@ -42,8 +42,8 @@ namespace NOpus
         ~OpusDecoder()
         {
             OpusDecoderMarshal.opus_decoder_destroy(st);
-            if (samples_ptr != IntPtr.Zero)
-                Marshal.FreeHGlobal(samples_ptr);
+            if (packet_ptr != IntPtr.Zero)
+                Marshal.FreeHGlobal(packet_ptr);
             // free state memory
             Marshal.FreeHGlobal(this.state_memory_ptr);
         }
@@ -57,66 +57,66 @@ namespace NOpus
         /// </summary>
         public void SetNewArrivedPacket(byte[] data)
         {
-            if (this.samples_ptr != IntPtr.Zero)
-                Marshal.FreeHGlobal(samples_ptr);
+            if (this.packet_ptr != IntPtr.Zero)
+                Marshal.FreeHGlobal(packet_ptr);
             if (data != null && data.Length > 0)
             {
-                this.samples_ptr = Marshal.AllocHGlobal(data.Length);
+                this.packet_ptr = Marshal.AllocHGlobal(data.Length);
                 this.dataLength = data.Length;
-                Marshal.Copy(data, 0, samples_ptr, data.Length);
+                Marshal.Copy(data, 0, packet_ptr, data.Length);
             }
             else
             {
-                this.samples_ptr = IntPtr.Zero;
+                this.packet_ptr = IntPtr.Zero;
                 this.dataLength = 0;
             }
         }
 
         public Int32 GetPacketBandwidth()
         {
-            if (this.samples_ptr == IntPtr.Zero)
+            if (this.packet_ptr == IntPtr.Zero)
                 throw new InvalidOperationException("no packet");
             // Bandwidth, channel count and samples per frame are read from the packet header
             // alone, so no length is passed.
-            Int32 ret = OpusDecoderMarshal.opus_packet_get_bandwidth(this.samples_ptr);
+            Int32 ret = OpusDecoderMarshal.opus_packet_get_bandwidth(this.packet_ptr);
             GC.KeepAlive(this);
             OpusCommonMarshal.ThrowOnErrorCode(ret);
             return ret;
         }
         public Int32 GetPacketSamplesPerFrame()
         {
-            if (this.samples_ptr == IntPtr.Zero)
+            if (this.packet_ptr == IntPtr.Zero)
                 throw new InvalidOperationException("no packet");
-            Int32 ret = OpusDecoderMarshal.opus_packet_get_samples_per_frame(this.samples_ptr, this.Fs);
+            Int32 ret = OpusDecoderMarshal.opus_packet_get_samples_per_frame(this.packet_ptr, this.Fs);
             GC.KeepAlive(this);
             OpusCommonMarshal.ThrowOnErrorCode(ret);
             return ret;
         }
         public Int32 GetPacketNumChannels()
         {
-            if (this.samples_ptr == IntPtr.Zero)
+            if (this.packet_ptr == IntPtr.Zero)
                 throw new InvalidOperationException("no packet");
-            Int32 ret = OpusDecoderMarshal.opus_packet_get_nb_channels(this.samples_ptr);
+            Int32 ret = OpusDecoderMarshal.opus_packet_get_nb_channels(this.packet_ptr);
             GC.KeepAlive(this);
             OpusCommonMarshal.ThrowOnErrorCode(ret);
             return ret;
         }
         public Int32 GetPacketNumFrames()
         {
-            if (this.samples_ptr == IntPtr.Zero)
+            if (this.packet_ptr == IntPtr.Zero)
                 throw new InvalidOperationException("no packet");
             // Frame and sample counts need the full packet length, which is the value stored in
             // dataLength.
-            Int32 ret = OpusDecoderMarshal.opus_packet_get_nb_frames(this.samples_ptr, this.dataLength);
+            Int32 ret = OpusDecoderMarshal.opus_packet_get_nb_frames(this.packet_ptr, this.dataLength);
             GC.KeepAlive(this);
             OpusCommonMarshal.ThrowOnErrorCode(ret);
             return ret;
         }
         public Int32 GetPacketNumSamples()
         {
-            if (this.samples_ptr == IntPtr.Zero)
+            if (this.packet_ptr == IntPtr.Zero)
                 throw new InvalidOperationException("no packet");
-            Int32 ret = OpusDecoderMarshal.opus_packet_get_nb_samples(this.samples_ptr, this.dataLength, this.Fs);
+            Int32 ret = OpusDecoderMarshal.opus_packet_get_nb_samples(this.packet_ptr, this.dataLength, this.Fs);
             GC.KeepAlive(this);
             OpusCommonMarshal.ThrowOnErrorCode(ret);
             return ret;
@@ -151,7 +151,7 @@ namespace NOpus
                     // Offset is in elements, so it is scaled by 4 bytes per float. An offset of 10
                     // moves the pointer 40 bytes.
                     IntPtr output_ptr = new IntPtr(((IntPtr)pcm_ptr).ToInt64() + 4 * offset); // handle offset into output buffer
-                    ret = OpusDecoderMarshal.opus_decode_float(this.st, this.samples_ptr, this.dataLength, output_ptr, frame_size, decode_fec);
+                    ret = OpusDecoderMarshal.opus_decode_float(this.st, this.packet_ptr, this.dataLength, output_ptr, frame_size, decode_fec);
                     if (ret < 0)
                         OpusCommonMarshal.ThrowOnErrorCode(ret);
                     // The clipper state is zeroed before each packet, so no clipping history
@@ -199,7 +199,7 @@ namespace NOpus
                 fixed (short* pcm_ptr = pcm)
                 {
                     IntPtr output_ptr = new IntPtr(((IntPtr)pcm_ptr).ToInt64() + 2 * offset);
-                    ret = OpusDecoderMarshal.opus_decode(this.st, this.samples_ptr, this.dataLength, output_ptr, frame_size, decode_fec);
+                    ret = OpusDecoderMarshal.opus_decode(this.st, this.packet_ptr, this.dataLength, output_ptr, frame_size, decode_fec);
                     OpusCommonMarshal.ThrowOnErrorCode(ret);
                 }
             }

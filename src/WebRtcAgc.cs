@@ -321,8 +321,8 @@ namespace NOpus
          }
          // 160 samples is one 10 ms frame at 16 kHz, and also the most a short-length native frame
          // is fed here.
-         const int estimated_num_samples = 160; // maximum number of samples
-         if (num_samples > estimated_num_samples)
+         const int max_num_samples = 160; // maximum number of samples
+         if (num_samples > max_num_samples)
          {
             throw new ArgumentOutOfRangeException("num_samples cannot exceed 160");
          }
@@ -373,8 +373,8 @@ namespace NOpus
          {
             num_samples = audioFrameLBand.Length; // process whole array
          }
-         const int estimated_num_samples = 160; // maximum number of samples
-         if (num_samples > estimated_num_samples)
+         const int max_num_samples = 160; // maximum number of samples
+         if (num_samples > max_num_samples)
          {
             throw new ArgumentOutOfRangeException("num_samples cannot exceed 160");
          }
@@ -515,8 +515,8 @@ namespace NOpus
          {
             num_samples = audioFrameLBand.Length; // process whole array
          }
-         const int estimated_num_samples = 160; // maximum number of samples
-         if (num_samples > estimated_num_samples)
+         const int max_num_samples = 160; // maximum number of samples
+         if (num_samples > max_num_samples)
          {
             throw new ArgumentOutOfRangeException("num_samples length cannot exceed 160");
          }

@@ -35,8 +35,8 @@ namespace NOpus
          {
             num_samples = LbandSamples.Length; // process whole array
          }
-         const int estimated_num_samples = 160; // maximum number of samples
-         if (num_samples > estimated_num_samples)
+         const int max_num_samples = 160; // maximum number of samples
+         if (num_samples > max_num_samples)
          {
             throw new ArgumentOutOfRangeException("LbandSamples length cannot exceed 160");
          }

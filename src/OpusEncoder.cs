@@ -20,9 +20,9 @@ namespace NOpus
         /// </summary>
         public enum Application
         {
-            VOIP = 2048,
-            AUDIO = 2049,
-            RESTRICTED_LOW_DELAY = 2051
+            VOIP = OpusEncoderMarshal._OPUS_APPLICATION_VOIP,
+            AUDIO = OpusEncoderMarshal._OPUS_APPLICATION_AUDIO,
+            RESTRICTED_LOW_DELAY = OpusEncoderMarshal._OPUS_APPLICATION_RESTRICTED_LOWDELAY
         }
         /// <summary>
         /// These values are passed to libopus unchanged, so each must match OPUS_AUTO or an
@@ -30,9 +30,9 @@ namespace NOpus
         /// </summary>
         public enum Signal
         {
-            AUTO = -1000,
-            VOICE = 3001,
-            MUSIC = 3002
+            AUTO = OpusEncoderMarshal._OPUS_AUTO,
+            VOICE = OpusEncoderMarshal._OPUS_SIGNAL_VOICE,
+            MUSIC = OpusEncoderMarshal._OPUS_SIGNAL_MUSIC
         }
 
         public OpusEncoder(int Fs, int channels, Application application)

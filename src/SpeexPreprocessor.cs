@@ -55,9 +55,8 @@ namespace NOpus
             byte[] data = BitConverter.GetBytes(v);
             fixed (byte* data_ptr = data)
             {
-                // Request 4 is SPEEX_PREPROCESS_SET_VAD. The flag is passed by address as a 32-bit
-                // integer.
-                ret = SpeexPreprocessorMarshal.speex_preprocess_ctl(this.st, 4, (IntPtr)data_ptr);
+                // The flag is passed by address as a 32-bit integer.
+                ret = SpeexPreprocessorMarshal.speex_preprocess_ctl(this.st, SpeexPreprocessorMarshal.SPEEX_PREPROCESS_SET_VAD, (IntPtr)data_ptr);
             }
             GC.KeepAlive(this);
             if (ret != 0)

@@ -38,9 +38,9 @@ namespace NOpus
         /// </summary>
         public enum SuppressionLevel : int
         {
-            kLowSuppression = 0,
-            kModerateSuppression = 1,
-            kHighSuppression = 2,
+            kLowSuppression = WebRtcAecMarshal._MODE_kAecNlpConservative,
+            kModerateSuppression = WebRtcAecMarshal._MODE_kAecNlpModerate,
+            kHighSuppression = WebRtcAecMarshal._MODE_kAecNlpAggressive,
         }
 
         private bool drift_compensation_enabled_;

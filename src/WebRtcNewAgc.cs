@@ -76,7 +76,7 @@ namespace NOpus
          // class then owns its target, limiter and compression settings.
          oldAGC.ModeSetting = WebRtcAgc.Mode.kFixedDigital;
          oldAGC.TargetLevelDbfs = 2;
-         oldAGC.CompressionGainDb = 7;
+         oldAGC.CompressionGainDb = WebRtcNewAgcMarshal.kDefaultCompressionGain;
          oldAGC.LimiterEnabled = true;
       }
       ~WebRtcNewAgc()

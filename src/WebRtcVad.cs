@@ -9,10 +9,10 @@ namespace NOpus
     {
         public enum Aggressiveness
         {
-            VadNormal = 0,
-            VadLowBitrate = 1,
-            VadAggressive = 2,
-            VadVeryAggressive = 3
+            VadNormal = WebRtcVadMarshal._AGGRESSIVENESS_kVadNormal,
+            VadLowBitrate = WebRtcVadMarshal._AGGRESSIVENESS_kVadLowBitrate,
+            VadAggressive = WebRtcVadMarshal._AGGRESSIVENESS_kVadAggressive,
+            VadVeryAggressive = WebRtcVadMarshal._AGGRESSIVENESS_kVadVeryAggressive
         }
         private int handlePtr;
         private long handlePtr64;

@@ -134,7 +134,7 @@ namespace NOpus
                 throw new ArgumentException("pcm is not null and is also zero-length");
             // The check scales frame_size by the channel count, because a frame of 960 samples in
             // stereo takes 1920 floats.
-            if (pcm != null && ((Int32)frame_size * this.num_channels + offset) > pcm.Length)
+            if (pcm != null && (frame_size * this.num_channels + offset) > pcm.Length)
                 throw new ArgumentOutOfRangeException("pcm will overrun");
             // if pcm is null, allocate a correctly-sized output array
             if (pcm == null)
@@ -184,7 +184,7 @@ namespace NOpus
             // error checking on pcm
             if (pcm != null && pcm.Length == 0)
                 throw new ArgumentException("pcm is not null and is also zero-length");
-            if (pcm != null && ((Int32)frame_size * this.num_channels + offset) > pcm.Length)
+            if (pcm != null && (frame_size * this.num_channels + offset) > pcm.Length)
                 throw new ArgumentOutOfRangeException("pcm will overrun");
             // if pcm is null, allocate a correctly-sized output array
             if (pcm == null)

@@ -184,7 +184,7 @@ namespace NOpus
             // reset to zero after a successful free.
             int status = 0;
 
-            // destroy earlier wekrtc handler, if exists
+            // destroy earlier webrtc handler, if exists
             if ((IntPtr.Size == 4 && handlePtr != 0) ||
                 (IntPtr.Size == 8 && handlePtr64 != 0))
             {

@@ -146,7 +146,7 @@ namespace NOpus
          {
             // newCompressionGainDb is pinned so the native process call can write the recommended
             // gain into it.
-            fixed (int* newCompressionGainPtr = &(newCompressionGainDb))
+            fixed (int* newCompressionGainPtr = &newCompressionGainDb)
             {
                fixed (short* samples = audioFrameLBand)
                {
@@ -154,11 +154,11 @@ namespace NOpus
                   var ptr_ofs = new IntPtr(ptr.ToInt64() + offset*2);
                   if (IntPtr.Size == 4)
                   {
-                     WebRtcNewAgcMarshal.AgcManager_Process((IntPtr)handlePtr, ptr_ofs, (int)num_samples, sampleRate, (IntPtr)newCompressionGainPtr);
+                     WebRtcNewAgcMarshal.AgcManager_Process((IntPtr)handlePtr, ptr_ofs, num_samples, sampleRate, (IntPtr)newCompressionGainPtr);
                   }
                   else if (IntPtr.Size == 8)
                   {
-                     WebRtcNewAgcMarshal.AgcManager_Process((IntPtr)handlePtr64, ptr_ofs, (int)num_samples, sampleRate, (IntPtr)newCompressionGainPtr);
+                     WebRtcNewAgcMarshal.AgcManager_Process((IntPtr)handlePtr64, ptr_ofs, num_samples, sampleRate, (IntPtr)newCompressionGainPtr);
                   }
                }
             }

@@ -76,7 +76,7 @@ namespace NOpus
                     }
                 }
             }
-            this.sampleRate = (int)sampleRate;
+            this.sampleRate = sampleRate;
             this.level = level;
         }
         /// <summary>

@@ -419,14 +419,7 @@ namespace NOpus
                            // not change it.
                            capture_level_ = analog_capture_level_;
 
-                           if (IntPtr.Size == 4)
-                           {
-                              ret_val = WebRtcAgcMarshal.WebRtcAgc_AddMic((IntPtr)handlePtr, (IntPtr)dual_band_ptr, 2, (short)num_samples);
-                           }
-                           else if (IntPtr.Size == 8)
-                           {
-                              ret_val = WebRtcAgcMarshal.WebRtcAgc_AddMic((IntPtr)handlePtr64, (IntPtr)dual_band_ptr, 2, (short)num_samples);
-                           }
+                           ret_val = WebRtcAgcMarshal.WebRtcAgc_AddMic((IntPtr)handlePtr, (IntPtr)dual_band_ptr, 2, (short)num_samples);
 
                            if (ret_val != 0)
                            {
